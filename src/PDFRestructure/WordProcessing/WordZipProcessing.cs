@@ -58,13 +58,13 @@ namespace WordProcessing
 
                 System.Diagnostics.Process p = new System.Diagnostics.Process();
                 var Dir = System.IO.Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath);
-                p.StartInfo.FileName = Dir + "\\7-Zip\\7z.exe";
+                p.StartInfo.FileName = Path.Combine(Dir, "7-Zip", "7z.exe");
                 p.StartInfo.Arguments = "x \"" + outputDir + fileName + "\" -o\"" + unzipDir + "\"";
                 p.StartInfo.CreateNoWindow = true;
                 p.StartInfo.UseShellExecute = false;
                 p.Start();
                 p.WaitForExit();
-                string relFile = unzipDir + "\\word\\_rels\\document.xml.rels";
+                string relFile = Path.Combine(unzipDir, "word", "_rels", "document.xml.rels");
                 XmlDocument xDoc = new XmlDocument();
                 xDoc.Load(relFile);
                 XmlNodeList rootNodeList = xDoc.ChildNodes;
@@ -95,8 +95,8 @@ namespace WordProcessing
                             {
                                 targetFile = attribute.Value;
                                 targetFile = targetFile.Substring(targetFile.LastIndexOf("/") + 1);
-                                oldImageFile = unzipDir + "\\word\\media\\" + targetFile;
-                                newImagefile = unzipDir + "\\word\\media\\" + System.IO.Path.GetFileNameWithoutExtension(targetFile) + "_1.png";
+                                oldImageFile = Path.Combine(unzipDir, "word", "media", targetFile);
+                                newImagefile = Path.Combine(unzipDir, "word", "media", System.IO.Path.GetFileNameWithoutExtension(targetFile) + "_1.png");
 
                                 var rId = (XmlAttribute)childOne.Attributes["Id"];
 
@@ -118,8 +118,8 @@ namespace WordProcessing
                     Log.notice("Word_Process WordZipProcessing done " + inputPath);
                     File.Delete(outputDir + fileName);
                     p = new System.Diagnostics.Process();
-                    p.StartInfo.FileName = Dir + "\\7-Zip\\7z.exe";
-                    p.StartInfo.Arguments = "a -tzip \"" + outputDir + fileName + "\" \"" + unzipDir + "\\*\"";
+                    p.StartInfo.FileName = Path.Combine(Dir, "7-Zip", "7z.exe");
+                    p.StartInfo.Arguments = "a -tzip \"" + outputDir + fileName + "\" \"" + Path.Combine(unzipDir, "*") + "\"";
                     p.StartInfo.CreateNoWindow = true;
                     p.StartInfo.UseShellExecute = false;
                     p.Start();
@@ -143,7 +143,7 @@ namespace WordProcessing
             try
             {
                 bool rewrited = false;
-                string filepath = unzipDir + "\\[Content_Types].xml" ;
+                string filepath = Path.Combine(unzipDir, "[Content_Types].xml") ;
                 var contentText = System.IO.File.ReadAllText(filepath);
 
                 if (!System.Text.RegularExpressions.Regex.Match(contentText, "<Default.*Extension=\"png\"").Success)

@@ -148,7 +148,7 @@ namespace WordProcessing
 				FileInfo fileInfo = new FileInfo(inputPath);
 				string nameWithoutExt = Path.GetFileNameWithoutExtension(inputPath);
 				nameWithoutExt += ".docx";
-				object newFile = outputDir + "\\" + nameWithoutExt;
+				object newFile = Path.Combine(outputDir, nameWithoutExt);
 				wordDoc.SaveAs(ref newFile, ref nullobj, ref nullobj, 
 									ref nullobj, ref nullobj, ref nullobj, 
 									ref nullobj, ref nullobj, ref nullobj, 
@@ -858,15 +858,15 @@ namespace WordProcessing
 						if (!transparent)
 						{
 							//save gif
-							newImagePath = outputDir + "\\" + Guid.NewGuid() + ".gif";
+							newImagePath = Path.Combine(outputDir, Guid.NewGuid() + ".gif");
 							saveImage.Save(newImagePath, System.Drawing.Imaging.ImageFormat.Gif);
 							saveImage.Dispose();
 						}
 						else
 						{
 							//save gif
-							newImagePath = outputDir + "\\" + Guid.NewGuid() + ".gif";
-							string tempImage = outputDir + "\\" + Guid.NewGuid() + ".gif";
+							newImagePath = Path.Combine(outputDir, Guid.NewGuid() + ".gif");
+							string tempImage = Path.Combine(outputDir, Guid.NewGuid() + ".gif");
 							saveImage.Save(tempImage, System.Drawing.Imaging.ImageFormat.Gif);
 							saveImage.Dispose();
 
