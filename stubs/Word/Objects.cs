@@ -351,9 +351,11 @@ namespace Microsoft.Office.Interop.Word
 
         private void Move(int by)
         {
-            List<Paragraph> paragraphs = Enumerable.Range(1, doc.Paragraphs.Count).Select(i => doc.Paragraphs[i]).ToList();
-            int index = paragraphs.FindIndex(p => p.Range.End > start) + by;
-            int position = paragraphs[Math.Max(0, Math.Min(index, paragraphs.Count - 1))].Range.Start;
+            Items<Paragraph> paragraphs = doc.Paragraphs;
+            int index = 1;
+            while (index < paragraphs.Count && paragraphs[index].Range.End <= start)
+                index++;
+            int position = paragraphs[Math.Max(1, Math.Min(index + by, paragraphs.Count))].Range.Start;
             SetRange(position, position);
         }
     }
