@@ -89,7 +89,7 @@ namespace WordProcessing.Tests
             return Drawing(id, "picture", "<pic:pic><pic:blipFill><a:blip r:embed=\"rId" + rId + "\"/></pic:blipFill></pic:pic>", floating, x, y);
         }
 
-        // a placeable WMF of 200 x 100 pixels: a black rectangle on the window 0,0 - 1000,500
+        // a placeable WMF of 1000 x 500 units at 480 to the inch: a black rectangle on the window 0,0 - 1000,500
         public static byte[] Wmf()
         {
             short[][] records =
