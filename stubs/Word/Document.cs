@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -262,7 +263,7 @@ namespace Microsoft.Office.Interop.Word
         private static float Points(string style, string name)
         {
             Match match = Regex.Match(style, name + @":([\d.]+)pt");
-            return match.Success ? float.Parse(match.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture) : 0;
+            return match.Success ? float.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture) : 0;
         }
 
         internal void Resize(XmlElement node, SizeF size)
@@ -275,8 +276,8 @@ namespace Microsoft.Office.Interop.Word
             XmlElement shape = (XmlElement)node.SelectSingleNode("v:shape", ns);
             if (null != shape)
             {
-                string style = Regex.Replace(shape.GetAttribute("style"), @"width:[\d.]+pt", "width:" + size.Width + "pt");
-                shape.SetAttribute("style", Regex.Replace(style, @"height:[\d.]+pt", "height:" + size.Height + "pt"));
+                string style = Regex.Replace(shape.GetAttribute("style"), @"width:[\d.]+pt", "width:" + size.Width.ToString(CultureInfo.InvariantCulture) + "pt");
+                shape.SetAttribute("style", Regex.Replace(style, @"height:[\d.]+pt", "height:" + size.Height.ToString(CultureInfo.InvariantCulture) + "pt"));
             }
         }
 

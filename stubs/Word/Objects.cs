@@ -22,6 +22,19 @@ namespace Microsoft.Office.Interop.Word
         public T this[int index] { get { return list[index - 1]; } }
     }
 
+    // an object of the document: the element of word/document.xml that it stands for
+    public abstract class Node
+    {
+        internal readonly _Document doc;
+        internal readonly XmlElement node;
+
+        internal Node(_Document doc, XmlElement node)
+        {
+            this.doc = doc;
+            this.node = node;
+        }
+    }
+
     public class Range
     {
         private readonly _Document doc;
@@ -68,15 +81,11 @@ namespace Microsoft.Office.Interop.Word
         }
     }
 
-    public class InlineShape
+    public class InlineShape : Node
     {
-        private readonly _Document doc;
-        private readonly XmlElement node;
-
         internal InlineShape(_Document doc, XmlElement node)
+            : base(doc, node)
         {
-            this.doc = doc;
-            this.node = node;
         }
 
         public WdInlineShapeType Type
@@ -143,15 +152,11 @@ namespace Microsoft.Office.Interop.Word
         }
     }
 
-    public class Shape
+    public class Shape : Node
     {
-        private readonly _Document doc;
-        private readonly XmlElement node;
-
         internal Shape(_Document doc, XmlElement node)
+            : base(doc, node)
         {
-            this.doc = doc;
-            this.node = node;
         }
 
         public MsoShapeType Type
@@ -189,15 +194,11 @@ namespace Microsoft.Office.Interop.Word
         }
     }
 
-    public class Field
+    public class Field : Node
     {
-        private readonly _Document doc;
-        private readonly XmlElement node;
-
         internal Field(_Document doc, XmlElement node)
+            : base(doc, node)
         {
-            this.doc = doc;
-            this.node = node;
         }
 
         public WdFieldType Type
@@ -222,29 +223,21 @@ namespace Microsoft.Office.Interop.Word
         }
     }
 
-    public class OMath
+    public class OMath : Node
     {
-        private readonly _Document doc;
-        private readonly XmlElement node;
-
         internal OMath(_Document doc, XmlElement node)
+            : base(doc, node)
         {
-            this.doc = doc;
-            this.node = node;
         }
 
         public Range Range { get { return doc.Span(node); } }
     }
 
-    public class Paragraph
+    public class Paragraph : Node
     {
-        private readonly _Document doc;
-        private readonly XmlElement node;
-
         internal Paragraph(_Document doc, XmlElement node)
+            : base(doc, node)
         {
-            this.doc = doc;
-            this.node = node;
             Format = new ParagraphFormat(doc, node);
         }
 
