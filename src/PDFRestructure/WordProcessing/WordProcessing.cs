@@ -922,14 +922,14 @@ namespace WordProcessing
 					}
 					else if (true == needStretch)
 					{
-						int shapeHeightBestFit = (shapeHeight * width) / height;
-						if (1 > shapeHeightBestFit)
+						int shapeWidthBestFit = (shapeHeight * width) / height;
+						if (1 > shapeWidthBestFit)
 						{
 							inlineShape.Width = 1;
 						}
 						else
 						{
-							inlineShape.Width = (float)shapeHeightBestFit;
+							inlineShape.Width = (float)shapeWidthBestFit;
 						}
 						inlineShape.Height = (float)shapeHeight;
 					}
