@@ -917,8 +917,8 @@ namespace WordProcessing
 					if (0 == shapeWidth || 0 == shapeHeight)
 					{
 						//not need resize
-						inlineShape.Width = (float)width;
-						inlineShape.Height = (float)height;
+						inlineShape.Width = width;
+						inlineShape.Height = height;
 					}
 					else if (true == needStretch)
 					{
@@ -929,15 +929,15 @@ namespace WordProcessing
 						}
 						else
 						{
-							inlineShape.Width = (float)shapeWidthBestFit;
+							inlineShape.Width = shapeWidthBestFit;
 						}
-						inlineShape.Height = (float)shapeHeight;
+						inlineShape.Height = shapeHeight;
 					}
 					else
 					{
 						//set the same with origin shape
-						inlineShape.Width = (float)shapeWidth;
-						inlineShape.Height = (float)shapeHeight;
+						inlineShape.Width = shapeWidth;
+						inlineShape.Height = shapeHeight;
 					}
 				}
 				else

@@ -84,7 +84,7 @@ namespace WordProcessing
                         {
                             childOne = childNodeList[j];
 
-                            attribute = (XmlAttribute)childOne.Attributes["Target"];
+                            attribute = childOne.Attributes["Target"];
                             if (attribute != null
                                 && attribute.Value.Contains("media/")
                                 && !attribute.Value.Contains("gif")
