@@ -145,7 +145,6 @@ namespace WordProcessing
 				processOMath(outputDir);
 
 				//save file
-				FileInfo fileInfo = new FileInfo(inputPath);
 				string nameWithoutExt = Path.GetFileNameWithoutExtension(inputPath);
 				nameWithoutExt += ".docx";
 				object newFile = Path.Combine(outputDir, nameWithoutExt);
@@ -519,11 +518,9 @@ namespace WordProcessing
 		{
 			int paragraphCount = wordDoc.Paragraphs.Count;
 			Paragraph paragraph = null;
-			int i = 1;
-			for (i = 1; i <= paragraphCount; i++)
+			for (int i = 1; i <= paragraphCount; i++)
 			{
 				paragraph = wordDoc.Paragraphs[i];
-				int selectStartPos = paragraph.Range.Start;
 
 				specialPasterParagraph(ref paragraph, i, paragraphCount);
 			}
@@ -1455,11 +1452,6 @@ namespace WordProcessing
 				wordApp.Selection.SetRange(shapeStart, shapeEnd);
 				specialPasterShape(ref shapeStart, ref shapeEnd);
 				wordApp.Selection.SetRange(shapeStart, shapeStart + 1);
-
-				if (wordApp.Selection.Type == WdSelectionType.wdSelectionInlineShape)
-				{
-					InlineShape inlineShape = wordApp.Selection.InlineShapes[1];
-				}
 			}
 		} 
 	}

@@ -98,8 +98,6 @@ namespace WordProcessing
                                 oldImageFile = Path.Combine(unzipDir, "word", "media", targetFile);
                                 newImagefile = Path.Combine(unzipDir, "word", "media", System.IO.Path.GetFileNameWithoutExtension(targetFile) + "_1.png");
 
-                                var rId = (XmlAttribute)childOne.Attributes["Id"];
-
                                 if (Util.ConvertVectorToPng(oldImageFile, newImagefile))
                                 {
                                     File.Delete(oldImageFile);
